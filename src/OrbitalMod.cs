@@ -9,10 +9,16 @@ using MelonLoader;
 using UnityEngine;
 using Action = System.Action;
 
+[assembly: MelonInfo(typeof(OrbitalStrike.OrbitalMod), "OrbitalStrike", "1.0.0", null)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace OrbitalStrike
 {
     public class OrbitalMod : MelonMod
     {
+        /// <summary>The animator's BeaconMode integer: aiming by hand, or locked on a beacon.</summary>
+        internal enum BeaconMode { Manual, Beacon }
+
         internal static MelonPreferences_Entry<int> PrefTruckSmoothing;
         internal static MelonPreferences_Entry<bool> PrefSafety;
         internal static MelonPreferences_Entry<bool> PrefBlastHurtMe;
