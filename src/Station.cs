@@ -328,7 +328,7 @@ namespace OrbitalStrike
             if (_safetyVersion != OrbitalMod.SafetyVersion)
             {
                 _safetyVersion = OrbitalMod.SafetyVersion;
-                _wantApply = true;
+                _wantApply = !TruckNet.InLobby;
             }
 
             if (!_wantApply || Time.time < _applyAt) return;

@@ -42,7 +42,7 @@ namespace Stubs
                 "Launch1 Launch2 Launch3 ShockHit ShockEnd TxPanel Sel_TALK").Split(' '))
                 Child(root, n, false);
             Child(root, "Y1");
-            Deep(root, "Console").localPosition = new Vector3(0f, 1f, -9f);
+            Deep(root, "Console").localPosition = new Vector3(0f, 1f, -12f);
             foreach (var n in new[] { "Launch0", "Launch1", "Launch2", "Launch3", "SndLand" })
                 Deep(root, n).gameObject.AddComponent<AudioSource>().volume = 0.8f;
             var stick = Child(Deep(root, "Console"), "Stick");

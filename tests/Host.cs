@@ -25,6 +25,9 @@ namespace OrbitalStrike.Tests
             MelonPreferences.FilePath = Path.Combine(Path.GetTempPath(), "orbital-tests", "prefs.cfg");
             if (!keepPrefs && File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
             LabFusion.Network.NetworkInfo.HasServer = false;
+            Player.Head = null;
+            Player.LeftHand = Player.RightHand = null;
+            Player.LeftController = Player.RightController = null;
             MelonHost.Start(typeof(OrbitalMod).Assembly);
             Roots.Add(Page.Root);
             Hooking.OnLevelUnloaded?.Invoke();
@@ -43,6 +46,31 @@ namespace OrbitalStrike.Tests
         {
             for (float t = 0f; t < seconds - 1e-4f; t += 1f / 60f)
                 MelonHost.Frame();
+        }
+
+        /// <summary>A truck spawned at the origin, and its animator.</summary>
+        public static Animator Truck(out GameObject truck)
+        {
+            truck = Spawn(Prefabs.Truck(), Vector3.zero);
+            Run(0.1f);
+            return truck.GetComponent<Animator>();
+        }
+
+        public static GameObject Box(Vector3 at, Vector3 size, float mass = 0f)
+        {
+            var go = new GameObject("Box");
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().size = size;
+            if (mass > 0f) go.AddComponent<Rigidbody>().mass = mass;
+            return go;
+        }
+
+        /// <summary>What the mod logs from here on.</summary>
+        public static StringWriter Log()
+        {
+            var w = new StringWriter();
+            System.Console.SetOut(w);
+            return w;
         }
 
         public static Transform Part(GameObject go, string name) => Prefabs.Deep(go.transform, name);
