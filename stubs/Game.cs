@@ -61,9 +61,11 @@ namespace Il2CppSLZ.Marrow
 {
     public class Hand : Component { }
 
-    /// <summary>A controller: the host sets its input.</summary>
+    /// <summary>A controller: the host sets its input; it keeps the last rumble it was asked for.</summary>
     public class BaseController : Component
     {
+        public float RumbleAmplitude, RumbleSeconds;
+        public void Rumble(float amplitude, float seconds) => (RumbleAmplitude, RumbleSeconds) = (amplitude, seconds);
         public float GripForce;
         public Vector2 ThumbStick;
         public bool AButton;
