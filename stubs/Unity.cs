@@ -127,6 +127,7 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float k) => new(a.x / k, a.y / k, a.z / k);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
+        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public record struct Vector2(float x, float y)
