@@ -1,10 +1,27 @@
-// Stand-in for the multiplayer mod Fusion: the lobby this player is in, which the host sets.
+// Stand-in for the multiplayer mod Fusion: the lobby this player is in, which the host sets,
+// messages to the other players, and this player's voice.
+using System;
+using System.Collections.Generic;
+
 namespace LabFusion.Network
 {
     public static class NetworkInfo
     {
         /// <summary>Whether this player is in a lobby.</summary>
         public static bool HasServer;
+    }
+
+    /// <summary>
+    /// A mod's messages: Send keeps what this player sent to the others; Receive is the host
+    /// handing in one from another player, to the handler registered for its tag.
+    /// </summary>
+    public static class ModuleMessages
+    {
+        public static readonly List<(string Tag, byte[] Data)> Sent = new();
+        private static readonly Dictionary<string, Action<byte[]>> Handlers = new();
+        public static void Register(string tag, Action<byte[]> handler) => Handlers[tag] = handler;
+        public static void Send(string tag, byte[] data) => Sent.Add((tag, data));
+        public static void Receive(string tag, byte[] data) => Handlers[tag](data);
     }
 }
 
