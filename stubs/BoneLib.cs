@@ -23,6 +23,9 @@ namespace BoneLib
         public static Transform Head;
         public static Hand LeftHand, RightHand;
         public static BaseController LeftController, RightController;
+        public static Health Health = new();
+        /// <summary>The player's physics body, that a shockwave throws.</summary>
+        public static Rigidbody Body;
     }
 }
 

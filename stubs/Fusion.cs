@@ -9,6 +9,17 @@ namespace LabFusion.Network
     {
         /// <summary>Whether this player is in a lobby.</summary>
         public static bool HasServer;
+        /// <summary>Whether the lobby lets players damage each other.</summary>
+        public static bool PlayerDamage;
+        public static readonly List<NetworkPlayer> OtherPlayers = new();
+        /// <summary>Damage sent to a player lands on that player's health there.</summary>
+        public static void SendDamage(NetworkPlayer player, float damage) => player.Health.TAKEDAMAGE(damage);
+    }
+
+    public sealed class NetworkPlayer
+    {
+        public UnityEngine.Vector3 Position;
+        public readonly Il2CppSLZ.Marrow.Health Health = new();
     }
 
     /// <summary>

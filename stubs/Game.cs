@@ -57,8 +57,24 @@ namespace Il2CppSLZ.Marrow.Warehouse
     public class CrateSpawner : Component { }
 }
 
+namespace Il2CppSLZ.Marrow.AI
+{
+    /// <summary>An NPC's brain, on its root above its colliders.</summary>
+    public class AIBrain : Component
+    {
+        public readonly Health health = new();
+    }
+}
+
 namespace Il2CppSLZ.Marrow
 {
+    public class Health
+    {
+        public float max_Health = 100f, curr_Health = 100f;
+        public bool deathIsImminent => curr_Health <= 0f;
+        public void TAKEDAMAGE(float damage) => curr_Health = Math.Max(curr_Health - damage, 0f);
+    }
+
     public class Hand : Component { }
 
     /// <summary>A controller: the host sets its input; it keeps the last rumble it was asked for.</summary>

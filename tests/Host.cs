@@ -19,15 +19,23 @@ namespace OrbitalStrike.Tests
         /// <summary>Every start's root menu page.</summary>
         public static readonly List<Page> Roots = new();
 
+        /// <summary>The objects placed in the level, destroyed when the next test starts.</summary>
+        public static readonly List<GameObject> Level = new();
+
         /// <summary>A new start, in a new level; the stored preferences go unless kept.</summary>
         public static void Start(bool keepPrefs = false)
         {
+            Level.ForEach(Object.Destroy);
+            Level.Clear();
             MelonPreferences.FilePath = Path.Combine(Path.GetTempPath(), "orbital-tests", "prefs.cfg");
             if (!keepPrefs && File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
             LabFusion.Network.NetworkInfo.HasServer = false;
             Player.Head = null;
             Player.LeftHand = Player.RightHand = null;
             Player.LeftController = Player.RightController = null;
+            Player.Health = new Il2CppSLZ.Marrow.Health();
+            Player.Body = null;
+            LabFusion.Network.NetworkInfo.OtherPlayers.Clear();
             MelonHost.Start(typeof(OrbitalMod).Assembly);
             Roots.Add(Page.Root);
             Hooking.OnLevelUnloaded?.Invoke();
@@ -38,6 +46,7 @@ namespace OrbitalStrike.Tests
         public static GameObject Spawn(GameObject go, Vector3 at)
         {
             go.transform.position = at;
+            Level.Add(go);
             go.GetComponent<Poolee>().OnSpawnEvent();
             return go;
         }
@@ -59,6 +68,7 @@ namespace OrbitalStrike.Tests
         public static GameObject Box(Vector3 at, Vector3 size, float mass = 0f)
         {
             var go = new GameObject("Box");
+            Level.Add(go);
             go.transform.position = at;
             go.AddComponent<BoxCollider>().size = size;
             if (mass > 0f) go.AddComponent<Rigidbody>().mass = mass;
