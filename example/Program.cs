@@ -10,7 +10,7 @@ using UnityEngine;
 MelonHost.Start(typeof(OrbitalStrike.OrbitalMod).Assembly);
 Hooking.OnLevelLoaded?.Invoke(new LevelInfo { title = "Example" });
 var truck = Spawn(Prefabs.Truck(), Vector3.zero);
-Spawn(Prefabs.Beacon(), new Vector3(60f, 0f, 0f));
+var locked = Spawn(Prefabs.Beacon(), new Vector3(60f, 0f, 0f));
 Spawn(Prefabs.Beacon(), new Vector3(0f, 0f, 150f));
 var a = truck.GetComponent<Animator>();
 a.SetInteger("BeaconMode", 1);
@@ -25,6 +25,7 @@ foreach (var s in new[] { "Countdown", "Charge", "Deploy", "Fall", "Impact", "Co
     a.Play(s);
     Run(1f);
 }
+Console.WriteLine("locked beacon used up: " + !locked.activeSelf);
 MelonHost.Quit();
 
 static GameObject Spawn(GameObject go, Vector3 at)
