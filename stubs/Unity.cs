@@ -115,7 +115,6 @@ namespace UnityEngine
         public static Vector3 zero => default;
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
-        public static Vector3 forward => new(0f, 0f, 1f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
@@ -179,7 +178,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI;
         public static int Clamp(int v, int min, int max) => Math.Clamp(v, min, max);
         public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
         public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
@@ -335,9 +333,8 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float[] Samples { get; private set; }
-        public int frequency { get; private set; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new() { name = name, Samples = new float[lengthSamples * channels], frequency = frequency };
+            new() { name = name, Samples = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, Samples, offsetSamples, data.Length);
@@ -349,8 +346,6 @@ namespace UnityEngine
     {
         public float volume { get; set; } = 1f;
         public AudioClip clip { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
 
         /// <summary>Plays the clip from a new object at the point, as the engine does.</summary>
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
@@ -360,7 +355,6 @@ namespace UnityEngine
             var s = go.AddComponent<AudioSource>();
             s.clip = clip;
             s.volume = volume;
-            s.Play();
         }
     }
 }
