@@ -84,7 +84,7 @@ namespace OrbitalStrike
         private float _nextPulse;
         private Transform _stick, _stickHandle;
         private Rigidbody _stickRb;
-        private bool _aDown;
+        private bool _aDownLeft, _aDownRight;
         private float _nextZoom;
         private float _nextGround;
         /// <summary>
@@ -175,11 +175,11 @@ namespace OrbitalStrike
 
         private void StickInput()
         {
-            Hand(BoneLib.Player.LeftHand, BoneLib.Player.LeftController);
-            Hand(BoneLib.Player.RightHand, BoneLib.Player.RightController);
+            Hand(BoneLib.Player.LeftHand, BoneLib.Player.LeftController, ref _aDownLeft);
+            Hand(BoneLib.Player.RightHand, BoneLib.Player.RightController, ref _aDownRight);
         }
 
-        private void Hand(Hand hand, BaseController c)
+        private void Hand(Hand hand, BaseController c, ref bool aDown)
         {
             // Acts only when grip is above 0.5 and the hand is within 0.25 of the handle. Squared
             // values are compared to avoid a square root.
@@ -198,9 +198,9 @@ namespace OrbitalStrike
                 if (next != now) Send("Send_ZOOM" + next);
             }
             bool a = c.GetAButton();
-            // Edge-detected, so one press toggles the light once.
-            if (a && !_aDown) Send("Send_SwLIGHT");
-            _aDown = a;
+            // Edge-detected per hand, so one press toggles the light once.
+            if (a && !aDown) Send("Send_SwLIGHT");
+            aDown = a;
         }
 
         // Held back briefly so the settle time can credit the player who hit it.

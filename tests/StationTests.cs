@@ -157,6 +157,15 @@ namespace OrbitalStrike.Tests
             c.GripForce = 0.9f;
             Run(0.5f);
             Assert.Equal(3, a.GetInteger("Zoom"));
+            // Both hands on the handle and only the right one holds A: one toggle, not one a frame.
+            Player.RightHand = new GameObject("Hand").AddComponent<Hand>();
+            var r = Player.RightController = new GameObject("Controller").AddComponent<BaseController>();
+            Player.LeftHand.transform.position = Player.RightHand.transform.position = Part(truck, "Handle").position;
+            c.ThumbStick = new Vector2(0f, 0f);
+            r.GripForce = 0.9f;
+            r.AButton = true;
+            Run(0.5f);
+            Assert.False(On(truck, "Light"));
         }
 
         [Fact]
