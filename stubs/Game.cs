@@ -71,7 +71,6 @@ namespace Il2CppSLZ.Marrow
     public class Health
     {
         public float max_Health = 100f, curr_Health = 100f;
-        public bool deathIsImminent => curr_Health <= 0f;
         public void TAKEDAMAGE(float damage) => curr_Health = Math.Max(curr_Health - damage, 0f);
     }
 
