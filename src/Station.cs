@@ -27,7 +27,7 @@ namespace OrbitalStrike
         /// </summary>
         private const float GroundFromAbove = 900f;
         public readonly Transform Root;
-        private readonly Animator _a;
+        private readonly Animator _animator;
         private readonly Rigidbody _probe;
         private readonly Transform _probeT, _strike, _aimF, _aimR, _console, _mark, _fireT,
             _fireD, _safeOn;
@@ -99,7 +99,7 @@ namespace OrbitalStrike
         public Station(Transform root)
         {
             Root = root;
-            _a = root.GetComponent<Animator>();
+            _animator = root.GetComponent<Animator>();
             _stick = World.Deep(root, "Stick");
             _stickRb = _stick.GetComponent<Rigidbody>();
             _stickHandle = _stick.Find("Handle");
@@ -154,7 +154,7 @@ namespace OrbitalStrike
         /// <summary>
         /// Checks the base layer (0) only.
         /// </summary>
-        private bool State(string n) => _a.GetCurrentAnimatorStateInfo(0).IsName(n);
+        private bool State(string n) => _animator.GetCurrentAnimatorStateInfo(0).IsName(n);
 
         /// <summary>
         /// Flat distance from a point to the truck's centre line or its console, whichever is nearer.
@@ -192,7 +192,7 @@ namespace OrbitalStrike
             if (Mathf.Abs(y) > 0.6f && Time.unscaledTime >= _nextZoom)
             {
                 _nextZoom = Time.unscaledTime + 0.3f;
-                int now = _a.GetInteger("Zoom");
+                int now = _animator.GetInteger("Zoom");
                 // Zoom stays within 0..4. At either end nothing is sent.
                 int next = Mathf.Clamp(now + (y > 0 ? 1 : -1), 0, 4);
                 if (next != now) Send("Send_ZOOM" + next);
@@ -259,10 +259,10 @@ namespace OrbitalStrike
 
         private void Beacon()
         {
-            bool on = _a.GetInteger("BeaconMode") == (int)OrbitalMod.BeaconMode.Beacon;
-            bool advance = _a.GetBool("BeaconNext");
+            bool on = _animator.GetInteger("BeaconMode") == (int)OrbitalMod.BeaconMode.Beacon;
+            bool advance = _animator.GetBool("BeaconNext");
             // Reset by hand so one press advances the lock only once.
-            if (advance) _a.ResetTrigger("BeaconNext");
+            if (advance) _animator.ResetTrigger("BeaconNext");
 
             if (!on)
             {
@@ -359,7 +359,7 @@ namespace OrbitalStrike
 
             // Aborts once per strike. The flag clears when the strike ends or SAFE goes off, so
             // the next strike can abort again.
-            if (close && striking && !_abortSent) { _a.SetTrigger("Abort"); _abortSent = true; }
+            if (close && striking && !_abortSent) { _animator.SetTrigger("Abort"); _abortSent = true; }
             if (!striking) _abortSent = false;
         }
 
@@ -435,8 +435,8 @@ namespace OrbitalStrike
             if (_gSolo.activeSelf != !lobby) _gSolo.SetActive(!lobby);
             // The solo sign shows off-lobby. The preference sign shows in a lobby with TALK turned
             // off.
-            bool sp = lobby && !on;
-            if (_gPref.activeSelf != sp) _gPref.SetActive(sp);
+            bool showPref = lobby && !on;
+            if (_gPref.activeSelf != showPref) _gPref.SetActive(showPref);
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace OrbitalStrike
         {
             // The flag is consumed, and the local press time is kept for the ownership check
             // below.
-            if (_a.GetBool("FireMine")) { _a.SetBool("FireMine", false); _pressAt = Time.time; }
+            if (_animator.GetBool("FireMine")) { _animator.SetBool("FireMine", false); _pressAt = Time.time; }
 
             bool fired = State("Countdown") || State("Charge") || State("Deploy");
             if (fired && !_wasFired)
@@ -558,10 +558,10 @@ namespace OrbitalStrike
             if (State("Beam") && Time.time >= _nextPulse)
             { _nextPulse = Time.time + 1.1f; ImpactShake.Pulse(_shockHit.transform.position); }
             Talk();
-            bool vv = OrbitalMod.PrefVoiceLines.Value;
+            bool voiceLines = OrbitalMod.PrefVoiceLines.Value;
             // Both objects follow the voice-lines preference together, and are written only on
             // change.
-            if (_sayOn.activeSelf != vv) { _sayOn.SetActive(vv); _bcAllowed.SetActive(vv); }
+            if (_sayOn.activeSelf != voiceLines) { _sayOn.SetActive(voiceLines); _bcAllowed.SetActive(voiceLines); }
             Weapons();
             bool striking = State("Countdown") || State("Beam") || State("Charge") || State("Deploy") || State("Fall");
             Guard(striking);
@@ -571,7 +571,7 @@ namespace OrbitalStrike
             bool live = State("Beam") || State("Impact");
             // Also fires on the frame Beam or Impact ends. A strike aborted before Beam leaves the
             // beacon in place.
-            if (_wasStriking && !live && _a.GetInteger("BeaconMode") == (int)OrbitalMod.BeaconMode.Beacon && _target != null)
+            if (_wasStriking && !live && _animator.GetInteger("BeaconMode") == (int)OrbitalMod.BeaconMode.Beacon && _target != null)
             {
                 Remove(_target);
                 _target = null;
