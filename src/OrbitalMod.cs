@@ -80,66 +80,66 @@ namespace OrbitalStrike
 
         public override void OnInitializeMelon()
         {
-            MelonPreferences_Category c = MelonPreferences.CreateCategory("OrbitalStrike");
-            PrefTruckSmoothing = c.CreateEntry("TruckSmoothing", 0,
+            MelonPreferences_Category category = MelonPreferences.CreateCategory("OrbitalStrike");
+            PrefTruckSmoothing = category.CreateEntry("TruckSmoothing", 0,
                 "0 = Auto (fixed body, drawn like yours), 1 = Interpolate, 2 = Off, 3 = Velocity (free body)");
-            PrefSafety = c.CreateEntry("Safety", true,
+            PrefSafety = category.CreateEntry("Safety", true,
                 "On: no firing within 30 m of your truck or console");
-            PrefBlastHurtMe = c.CreateEntry("BlastHurtsMe", false,
+            PrefBlastHurtMe = category.CreateEntry("BlastHurtsMe", false,
                 "Laser and warhead can hurt or kill you");
-            PrefBlastPushMe = c.CreateEntry("BlastPushesMe", false,
+            PrefBlastPushMe = category.CreateEntry("BlastPushesMe", false,
                 "Warhead: the shockwave throws your own player");
-            PrefBlastPushObjects = c.CreateEntry("BlastPushesObjects", true,
+            PrefBlastPushObjects = category.CreateEntry("BlastPushesObjects", true,
                 "Warhead: the shockwave throws objects and NPCs");
-            PrefBlastKillNpcs = c.CreateEntry("BlastKillsNpcs", true,
+            PrefBlastKillNpcs = category.CreateEntry("BlastKillsNpcs", true,
                 "Laser and warhead damage NPCs");
-            PrefBlastHurtOthers = c.CreateEntry("BlastHurtsOtherPlayers", true,
+            PrefBlastHurtOthers = category.CreateEntry("BlastHurtsOtherPlayers", true,
                 "When you fire: laser and warhead damage other players through Fusion, " +
                 "if the lobby allows it");
-            PrefTalk = c.CreateEntry("LiveTalk", false,
+            PrefTalk = category.CreateEntry("LiveTalk", false,
                 "TALK button: your voice from the sky while held, Fusion lobbies only");
-            PrefHearSelf = c.CreateEntry("HearMyself", false,
+            PrefHearSelf = category.CreateEntry("HearMyself", false,
                 "Test: while TALK is held, your own voice comes back to you from the " +
                 "satellite loudspeaker");
-            PrefTalkMic = c.CreateEntry("SatelliteMicrophone", "",
+            PrefTalkMic = category.CreateEntry("SatelliteMicrophone", "",
                 "Mic used while TALK is held. Empty = the same mic as Fusion");
-            PrefLaunchSound = c.CreateEntry("LaunchSound", 0,
+            PrefLaunchSound = category.CreateEntry("LaunchSound", 0,
                 "0 = Deep Rumble, 1 = Distant Thunder Rumble, 2 = Heavy Roar, 3 = Quiet");
-            PrefLaunchVolume = c.CreateEntry("LaunchVolume", 100f,
+            PrefLaunchVolume = category.CreateEntry("LaunchVolume", 100f,
                 "Satellite launch sound, in percent");
-            PrefLaserShake = c.CreateEntry("LaserShake", true,
+            PrefLaserShake = category.CreateEntry("LaserShake", true,
                 "A light view shake and controller rumble at the laser's first hit and stop, within 160 m");
-            PrefDamage = c.CreateEntry("Damage", 100f,
+            PrefDamage = category.CreateEntry("Damage", 100f,
                 "Laser and warhead, 100 = lethal: everything in the beam's core or the fireball dies");
-            PrefVoiceLines = c.CreateEntry("BroadcastVoiceLines", true,
+            PrefVoiceLines = category.CreateEntry("BroadcastVoiceLines", true,
                 "Off: the satellite says nothing when you fire, and BROADCAST stays silent. The countdown stays");
-            PrefLaserRadius = c.CreateEntry("LaserRadius", 4f,
+            PrefLaserRadius = category.CreateEntry("LaserRadius", 4f,
                 "Laser: metres around the beam's ground point");
             Hooking.OnLevelUnloaded += World.Clear;
             TruckNet.Init();
 
             // The whole mod's menu is one top-level entry.
-            Page o = Page.Root.CreatePage("Orbital Strike", new Color(0.35f, 0.75f, 1f), 0, true);
-            _safetyItem = o.CreateBool("Safety (30 m limit)", Color.yellow, PrefSafety.Value, SetSafety);
-            o.CreateBool("Damage NPCs", Color.white, PrefBlastKillNpcs.Value, v => { PrefBlastKillNpcs.Value = v; SavePrefs(); });
-            o.CreateBool("Hurt other players", new Color(1f, 0.4f, 0.4f), PrefBlastHurtOthers.Value, v => { PrefBlastHurtOthers.Value = v; SavePrefs(); });
-            o.CreateBool("Can hurt you", Color.white, PrefBlastHurtMe.Value, v => { PrefBlastHurtMe.Value = v; SavePrefs(); });
-            o.CreateBool("Shockwave pushes me", Color.white, PrefBlastPushMe.Value, v => { PrefBlastPushMe.Value = v; SavePrefs(); });
-            o.CreateBool("Shockwave pushes objects", Color.white, PrefBlastPushObjects.Value, v => { PrefBlastPushObjects.Value = v; SavePrefs(); });
+            Page page = Page.Root.CreatePage("Orbital Strike", new Color(0.35f, 0.75f, 1f), 0, true);
+            _safetyItem = page.CreateBool("Safety (30 m limit)", Color.yellow, PrefSafety.Value, SetSafety);
+            page.CreateBool("Damage NPCs", Color.white, PrefBlastKillNpcs.Value, v => { PrefBlastKillNpcs.Value = v; SavePrefs(); });
+            page.CreateBool("Hurt other players", new Color(1f, 0.4f, 0.4f), PrefBlastHurtOthers.Value, v => { PrefBlastHurtOthers.Value = v; SavePrefs(); });
+            page.CreateBool("Can hurt you", Color.white, PrefBlastHurtMe.Value, v => { PrefBlastHurtMe.Value = v; SavePrefs(); });
+            page.CreateBool("Shockwave pushes me", Color.white, PrefBlastPushMe.Value, v => { PrefBlastPushMe.Value = v; SavePrefs(); });
+            page.CreateBool("Shockwave pushes objects", Color.white, PrefBlastPushObjects.Value, v => { PrefBlastPushObjects.Value = v; SavePrefs(); });
             // Arguments after the start value are step, minimum and maximum, so damage moves in
             // steps of 10 from 10 to 100.
-            o.CreateFloat("Damage (100 = lethal)", Color.red, PrefDamage.Value, 10f, 10f, 100f,
+            page.CreateFloat("Damage (100 = lethal)", Color.red, PrefDamage.Value, 10f, 10f, 100f,
                 v => { PrefDamage.Value = v; SavePrefs(); });
-            o.CreateFloat("Laser radius (m)", Color.red, PrefLaserRadius.Value, 0.5f, 1f, 15f,
+            page.CreateFloat("Laser radius (m)", Color.red, PrefLaserRadius.Value, 0.5f, 1f, 15f,
                 v => { PrefLaserRadius.Value = v; SavePrefs(); });
-            o.CreateBool("Broadcast voice lines", Color.green, PrefVoiceLines.Value, v => { PrefVoiceLines.Value = v; SavePrefs(); });
-            o.CreateBool("TALK button (live voice)", Color.green, PrefTalk.Value, v => { PrefTalk.Value = v; SavePrefs(); });
-            TalkMic.Menu(o);
+            page.CreateBool("Broadcast voice lines", Color.green, PrefVoiceLines.Value, v => { PrefVoiceLines.Value = v; SavePrefs(); });
+            page.CreateBool("TALK button (live voice)", Color.green, PrefTalk.Value, v => { PrefTalk.Value = v; SavePrefs(); });
+            TalkMic.Menu(page);
             Hooking.OnLevelLoaded += _ => TalkMic.Refresh();
-            o.CreateBool("Hear myself (test)", Color.green, PrefHearSelf.Value, v => { PrefHearSelf.Value = v; SavePrefs(); });
+            page.CreateBool("Hear myself (test)", Color.green, PrefHearSelf.Value, v => { PrefHearSelf.Value = v; SavePrefs(); });
             // Declared before it is assigned so the click handler can rename its own row.
             FunctionElement launchRow = null;
-            launchRow = o.CreateFunction(LaunchLabel(), Color.cyan, () =>
+            launchRow = page.CreateFunction(LaunchLabel(), Color.cyan, () =>
             {
                 // Cycles 0, 1, 2, 3 and back to 0.
                 PrefLaunchSound.Value =
@@ -147,12 +147,12 @@ namespace OrbitalStrike
                 launchRow.ElementName = LaunchLabel();
                 SavePrefs();
             });
-            o.CreateFloat("Launch volume (%)", Color.cyan, PrefLaunchVolume.Value, 10f, 0f, 100f,
+            page.CreateFloat("Launch volume (%)", Color.cyan, PrefLaunchVolume.Value, 10f, 0f, 100f,
                 v => { PrefLaunchVolume.Value = v; SavePrefs(); });
-            o.CreateBool("Laser shake", Color.red, PrefLaserShake.Value, v => { PrefLaserShake.Value = v; SavePrefs(); });
+            page.CreateBool("Laser shake", Color.red, PrefLaserShake.Value, v => { PrefLaserShake.Value = v; SavePrefs(); });
             // Stored as the enum's integer, matching the 0..3 layout described for the
             // TruckSmoothing entry.
-            o.CreateEnum("Truck smoothing", Color.cyan, Smoothing,
+            page.CreateEnum("Truck smoothing", Color.cyan, Smoothing,
                 v => { PrefTruckSmoothing.Value = Convert.ToInt32(v); MelonPreferences.Save(); });
             LoggerInstance.Msg("OrbitalStrike 1.0.0 loaded: truck driving, target beacons, " +
                 "safe distance, aim on the ground, laser and warhead damage.");
