@@ -233,8 +233,7 @@ namespace OrbitalStrike
         {
             if (Pending.Count > 0)
             {
-                GameObject[] all = Pending.ToArray();
-                foreach (GameObject go in all)
+                foreach (GameObject go in Pending.ToArray())
                 {
                     if (go == null || !go.activeInHierarchy)
                         continue;

@@ -78,11 +78,8 @@ namespace OrbitalStrike
         /// Fusion keeps its chosen mic in its own preferences, in a category called
         /// "BONELAB Fusion", so that is where this looks for it.
         /// </summary>
-        private static MelonPreferences_Entry<string> Entry()
-        {
-            var cat = MelonPreferences.GetCategory(Category);
-            return cat?.GetEntry<string>(Setting);
-        }
+        private static MelonPreferences_Entry<string> Entry() =>
+            MelonPreferences.GetCategory(Category)?.GetEntry<string>(Setting);
 
         /// <summary>
         /// Puts the satellite's mic in while the truck is on the air, and the setting is handed
